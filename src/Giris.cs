@@ -14,7 +14,7 @@ using System.ComponentModel;
 internal class Giris
 {
     // Kendi sitenizi buraya yazın.
-    public const string SITE = "https://guncelleme.example/guncelleme/";
+    public static readonly string SITE = Environment.GetEnvironmentVariable("GUNCELLEME_SITE") ?? "https://guncelleme.example/guncelleme/";
     public const string OYUN = "Zenretro_Oyun.exe";
     public const string BEN  = "Zenretro.exe";
 
