@@ -178,7 +178,7 @@ internal class Pencere : Form
                         return MessageBox.Show(this, "Güncelleme sunucusuna ulaşılamadı.\nOyun güncellenmeden açılsın mı?\n\n" + e.Message,
                             "Zenretro", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                     }));
-                    if (r == DialogResult.Yes) { Baslat(); return; }
+                    if (r == DialogResult.Yes) Baslat();
                 }
                 else Hata("Sunucuya ulaşılamadı. İnternet bağlantını kontrol et.\n\n" + e.Message);
                 Kapat();

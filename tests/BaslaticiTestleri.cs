@@ -182,4 +182,15 @@ public class BaslaticiTestleri : IDisposable
         Thread.Sleep(2000);
         Assert.Equal(new string[] { "Zenretro.exe", "Zenretro_Oyun.exe", "vx_kurulum.txt" }, Icerik(kurulum));
     }
+
+    [Fact]
+    public void SiteyeUlasilamayincaEvetOyunuBaslatirVeKapanir()
+    {
+        OyunuKur();
+
+        Baslat(gecici, "http://127.0.0.1:" + BosPort() + "/", true);
+
+        Assert.Equal(kurulum, OyunBasladi(kurulum));
+        Assert.Equal(new string[] { "Zenretro.exe", "Zenretro_Oyun.exe", "oyun_basladi.txt", "vx_kurulum.txt" }, Icerik(kurulum));
+    }
 }
