@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Diagnostics;
 using Xunit;
 
@@ -170,10 +171,10 @@ public class BaslaticiTestleri : IDisposable
     }
 
     [Fact]
-    public void BasliksizListedeHataGosterirVeHicbirSeyYapmaz()
+    public async Task BasliksizListedeHataGosterirVeHicbirSeyYapmaz()
     {
         OyunuKur();
-        string liste = new HttpClient().GetStringAsync(adres + "liste.txt").Result;
+        string liste = await new HttpClient().GetStringAsync(adres + "liste.txt");
         // Site dosyalar/ altına çevrilince başlatıcı bu başlıksız listeyi okur; liste yalnız kurulu oyunu anar.
         File.WriteAllText(Path.Combine(sunulan, "liste.txt"), Array.Find(liste.Split('\n'), delegate(string satir) { return satir.EndsWith("\tZenretro_Oyun.exe"); }));
 
