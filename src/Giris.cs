@@ -184,6 +184,7 @@ internal class Pencere : Form
                 Kapat();
                 return;
             }
+            finally { c.Dispose(); }
 
             string[] satirlar = liste.Replace("\r", "").Split('\n');
             if (satirlar.Length < 1 || !satirlar[0].StartsWith("ZENRETRO "))
@@ -287,6 +288,8 @@ internal class Pencere : Form
                 };
                 wc.DownloadFileAsync(new Uri(adres), gecici);
                 bitti.WaitOne();
+                bitti.Dispose();
+                wc.Dispose();
                 if (hata != null) throw new Exception(k.Yol + " indirilemedi: " + hata.Message);
 
                 FileInfo yeni = new FileInfo(gecici);
