@@ -270,7 +270,7 @@ internal class Pencere : Form
                 string adres = Giris.SITE + "dosyalar/" + string.Join("/", parcalar);
 
                 long onceki = inilen;
-                System.Net.WebClient wc = new System.Net.WebClient();
+                WebClient wc = new WebClient();
                 wc.Headers[HttpRequestHeader.UserAgent] = "Zenretro";
                 ManualResetEvent bitti = new ManualResetEvent(false);
                 Exception hata = null;
